@@ -78,6 +78,7 @@ namespace MeldeDor
             newBtn.Click += NewBtn_Click;
             saveBtn.Click += saveBtn_Click;
             loadBtn.Click += loadBtn_Click;
+            configView.pagesView.deleteBtn.Click += deleteBtn_Click;
             Closing += MainWindow_Closing;
             quitBtn.Click += quitBtn_Click;
 
@@ -157,6 +158,16 @@ namespace MeldeDor
             {
                 MessageBox.Show(this, ex.Message, "Error creating new project", MessageBoxButton.OK, MessageBoxImage.Error);
             }
+        }
+
+        private async void deleteBtn_Click(object sender, RoutedEventArgs e)
+        {
+            var pad = pageTabControl.SelectedContent as PadView;
+            if (pad == null || !await showConfirmMessage("Delete Page?", "Do you want to delete this page?", "Delete"))
+                return;
+
+            m_padManager.deletePad(pad.Pad);
+            populate();
         }
 
         private void loadBtn_Click(object sender, RoutedEventArgs e)
@@ -504,6 +515,7 @@ namespace MeldeDor
             foreach(var p in m_padManager.Pads)
             {
                 PadView pad = new PadView(p);               
+                pad.IsInDesignMode = m_isInDesignMode;
                 TabItem tab = new TabItem();
   
                 tab.Header = p.Text;

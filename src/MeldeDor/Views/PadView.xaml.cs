@@ -165,6 +165,14 @@ namespace MeldeDor.Views
             }
         }
 
+        public Pad Pad
+        {
+            get
+            {
+                return m_pad;
+            }
+        }
+
         public List<PadButtonView> Buttons
         {
             get
