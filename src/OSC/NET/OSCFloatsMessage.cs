@@ -3,7 +3,6 @@
        * only the first NbValidNumbers are sent. The type tag is rebuilt whenever that number
        * changes, so its 'f' entries always match the floats that pack writes.
        */
-      using System.Collections;
       using System.Collections.Generic;
 
       namespace OSC.NET
@@ -39,26 +38,6 @@
                     base.NbValidNumbers = value;
                     updateTypeTag();
                  }
-              }
-
-              /// <summary>
-              /// Writes the address and the type tag, each null-padded, followed by the valid
-              /// floats in order.
-              /// </summary>
-              protected override void pack()
-              {
-                  ArrayList arguments = new ArrayList();
-
-                  OSCPacket.addBytes(arguments, OSCPacket.packString(address));
-                  OSCPacket.padNull(arguments);
-
-                  OSCPacket.addBytes(arguments, OSCPacket.packString(typeTag));
-                  OSCPacket.padNull(arguments);
-
-                  for (int i = 0; i < m_nbValidNumbers; ++i)
-                      OSCPacket.addBytes(arguments, OSCPacket.packFloat(numbers[i]));
-
-                  this.binaryData = (byte[])arguments.ToArray(typeof(byte));
               }
 
               private void updateTypeTag()

@@ -43,6 +43,10 @@ namespace OSC.NET
             return false;
         }
 
+        /// <summary>
+        /// Writes the address and the type tag, each null-padded, followed by the valid
+        /// floats in order.
+        /// </summary>
         protected override void pack()
         {
             ArrayList data = new ArrayList();
