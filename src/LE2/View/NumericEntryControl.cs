@@ -219,12 +219,12 @@ namespace LE2.View {
     #region Increment Buttons
 
     /// <summary>
-    /// The first repeat waits 250 ms per keyboard-delay unit (250 to 1000 ms); the release handler
-    /// applies one more step.
+    /// The first repeat waits 250 ms per keyboard-delay unit plus 250 ms (250 to 1000 ms); the
+    /// release handler applies one more step.
     /// </summary>
     private void buttonIncrement_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
       buttonIncrement.CaptureMouse();
-      _timer.Interval = TimeSpan.FromMilliseconds(_delayRate * 250);
+      _timer.Interval = TimeSpan.FromMilliseconds((_delayRate + 1) * 250);
       _timer.Start();
       _isIncrementing = true;
     }
@@ -241,7 +241,7 @@ namespace LE2.View {
 
     private void buttonDecrement_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
       buttonDecrement.CaptureMouse();
-      _timer.Interval = TimeSpan.FromMilliseconds(_delayRate * 250);
+      _timer.Interval = TimeSpan.FromMilliseconds((_delayRate + 1) * 250);
       _timer.Start();
       _isIncrementing = false;
     }

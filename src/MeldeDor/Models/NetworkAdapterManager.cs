@@ -10,6 +10,7 @@ namespace MeldeDor.Models
         NetworkAdapter m_defaultNetworkAdapter;
         NetworkAdapter m_anyNetworkAdapter;
         List<NetworkAdapter> m_adapters = new List<NetworkAdapter>();
+        object m_lockObject = new object();
 
         public delegate void AdaptersChangeHandler(List<NetworkAdapter> adapters);
         public event AdaptersChangeHandler AdaptersChange;
@@ -55,11 +56,14 @@ namespace MeldeDor.Models
 
         public void scanForAdapters()
         {
-            collectNetworkInferfaceInformation();
-            m_adapters.Insert(0, m_defaultNetworkAdapter);
-            if (AdaptersChange != null)
+            lock (m_lockObject)
             {
-                AdaptersChange(m_adapters);
+                collectNetworkInferfaceInformation();
+                m_adapters.Insert(0, m_defaultNetworkAdapter);
+                if (AdaptersChange != null)
+                {
+                    AdaptersChange(m_adapters);
+                }
             }
         }
 
@@ -67,7 +71,10 @@ namespace MeldeDor.Models
         {
             get
             {
-                return new List<NetworkAdapter>(m_adapters);
+                lock (m_lockObject)
+                {
+                    return new List<NetworkAdapter>(m_adapters);
+                }
             }
         }
 

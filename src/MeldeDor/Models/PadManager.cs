@@ -148,7 +148,8 @@ namespace MeldeDor.Models
             }
             lock (m_pads)
             {
-                m_pads = newPads;
+                m_pads.Clear();
+                m_pads.AddRange(newPads);
             }
         }
 

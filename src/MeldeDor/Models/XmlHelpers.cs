@@ -74,9 +74,9 @@ namespace MeldeDor.Models
         {
             var child = getOrCreateChild(parent, childName);
             
-            var red = parent.OwnerDocument.CreateAttribute("red");
-            var green = parent.OwnerDocument.CreateAttribute("green");
-            var blue = parent.OwnerDocument.CreateAttribute("blue");
+            var red = child.OwnerDocument.CreateAttribute("red");
+            var green = child.OwnerDocument.CreateAttribute("green");
+            var blue = child.OwnerDocument.CreateAttribute("blue");
 
             red.InnerText = value.R.ToString();
             green.InnerText = value.G.ToString();

@@ -48,7 +48,7 @@ namespace OSC.NET
 		/// </summary>
 		public void Close()
         {
-            udpClient.Close();
+            udpClient?.Close();
             udpClient = null;
         }
 

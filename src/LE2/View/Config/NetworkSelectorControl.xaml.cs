@@ -95,10 +95,13 @@ namespace LE2.View.Config {
       get {
         return (int)portBox.Value;
       }
-      // PortChange is raised on every set, even when the value is unchanged. Setting portBox.Value
-      // to the same value does not raise ValueChanged again, so the round trip ends here.
+      // PortChange is raised once on every set, even when the value is unchanged. A new value goes
+      // into portBox, whose ValueChanged sets Port again with the value now in the box.
       set {
-        portBox.Value = value;
+        if (portBox.Value != value) {
+          portBox.Value = value;
+          return;
+        }
         if (PortChange != null) {
           PortChange(value);
         }
