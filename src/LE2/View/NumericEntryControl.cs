@@ -40,7 +40,7 @@ namespace LE2.View {
     public static readonly DependencyProperty MinValueProperty = DependencyProperty.Register("MinValue", typeof(decimal), typeof(NumericEntryControl), new PropertyMetadata(0M));
     public static readonly DependencyProperty IncrementProperty = DependencyProperty.Register("Increment", typeof(decimal), typeof(NumericEntryControl), new PropertyMetadata(1M));
     public static readonly DependencyProperty LargeIncrementProperty = DependencyProperty.Register("LargeIncrement", typeof(decimal), typeof(NumericEntryControl), new PropertyMetadata(5M));
-    public static readonly DependencyProperty DecimapPlacesProperty = DependencyProperty.Register("DecimalPlaces", typeof(int), typeof(NumericEntryControl), new PropertyMetadata(2, onDecimalPlacesChanged));
+    public static readonly DependencyProperty DecimalPlacesProperty = DependencyProperty.Register("DecimalPlaces", typeof(int), typeof(NumericEntryControl), new PropertyMetadata(2, onDecimalPlacesChanged));
 
     /// <summary>
     /// Value captured when the textbox gains focus; a commit falls back to it when the text does
@@ -84,8 +84,8 @@ namespace LE2.View {
     }
 
     public int DecimalPlaces {
-      get { return (int)GetValue(DecimapPlacesProperty); }
-      set { SetValue(DecimapPlacesProperty, value); }
+      get { return (int)GetValue(DecimalPlacesProperty); }
+      set { SetValue(DecimalPlacesProperty, value); }
     }
 
     public decimal MaxValue {

@@ -58,7 +58,7 @@ namespace MeldeDor.Models
         {
             lock (m_lockObject)
             {
-                collectNetworkInferfaceInformation();
+                collectNetworkInterfaceInformation();
                 m_adapters.Insert(0, m_defaultNetworkAdapter);
                 if (AdaptersChange != null)
                 {
@@ -94,19 +94,19 @@ namespace MeldeDor.Models
             }
         }
 
-        void collectNetworkInferfaceInformation()
+        void collectNetworkInterfaceInformation()
         {
             List<NetworkAdapter> netAdapters = new List<NetworkAdapter>();
             IPGlobalProperties ipProperties = IPGlobalProperties.GetIPGlobalProperties();
-            NetworkInterface[] infaces = NetworkInterface.GetAllNetworkInterfaces();
+            NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
 
-            if (infaces == null || infaces.Length < 1)
+            if (interfaces == null || interfaces.Length < 1)
             {
                 m_adapters = netAdapters;
                 return;
             }
 
-            foreach (NetworkInterface inter in infaces)
+            foreach (NetworkInterface inter in interfaces)
             {
                 if (inter.OperationalStatus != OperationalStatus.Up &&
                     inter.OperationalStatus != OperationalStatus.Dormant)

@@ -17,14 +17,14 @@ namespace MeldeDor.Models
         Exception m_error;
         OSCReceiver m_receiver;
         Thread m_thread;
-        PadManager m_pad;
+        PadManager m_padManager;
         string m_preferredNetworkAdapterMAC = "";
         string m_preferredNetworkAdapterIP = "";
         int m_port = 9001;
 
-        public OSCInput(PadManager pad)
+        public OSCInput(PadManager padManager)
         {
-            m_pad = pad;
+            m_padManager = padManager;
         }
 
         public void stop()
@@ -188,7 +188,7 @@ namespace MeldeDor.Models
             {
                 return;
             }
-            Pad pad = m_pad.findPadByOSCInAddr(msg.Address);
+            Pad pad = m_padManager.findPadByOSCInAddr(msg.Address);
             if (pad != null)
             {
                 processPadPacket(pad, msg);
@@ -211,7 +211,7 @@ namespace MeldeDor.Models
                 }
                 if (colors.Count > 0)
                 {
-                    m_pad.setPadColors(pad, colors);
+                    m_padManager.setPadColors(pad, colors);
                 }
             }
         }

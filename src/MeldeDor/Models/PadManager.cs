@@ -206,9 +206,9 @@ namespace MeldeDor.Models
         public void start()
         {
             m_stop = false;
-            m_tread = new System.Threading.Thread(computeLoop);
-            m_tread.Name = "Player";
-            m_tread.Start();
+            m_thread = new System.Threading.Thread(computeLoop);
+            m_thread.Name = "Player";
+            m_thread.Start();
         }
 
         /*---------------------------------------------------------------------*/
@@ -217,8 +217,8 @@ namespace MeldeDor.Models
         public void stop()
         {
             m_stop = true;
-            m_tread.Join(3000);
-            m_tread = null;
+            m_thread.Join(3000);
+            m_thread = null;
 
             m_oscInput.stop();
         }
@@ -442,7 +442,7 @@ namespace MeldeDor.Models
 
         private bool m_overflow;
         private bool m_stop;
-        private System.Threading.Thread m_tread;
+        private System.Threading.Thread m_thread;
 
         private NetworkAdapterManager m_networkManager = new NetworkAdapterManager();
         private List<Pad> m_pads = new List<Pad>();
