@@ -347,8 +347,7 @@ namespace LE2.View {
     /// </summary>
     private void updateValue(decimal newValue) {
       newValue = coerceValue(newValue);
-      var s = string.Format(CultureInfo.InvariantCulture, _formatString, newValue);
-      _textbox.Text = s;
+      _textbox.Text = string.Format(CultureInfo.InvariantCulture, _formatString, newValue);
       Value = newValue;
     }
 
@@ -500,12 +499,12 @@ namespace LE2.View {
         // the textbox's own undo does not run.
         switch (e.Key) {
           case Key.Z:
-            ApplicationCommands.Undo.Execute(null, (IInputElement)Application.Current.MainWindow);
+            ApplicationCommands.Undo.Execute(null, Application.Current.MainWindow);
             e.Handled = true;
             break;
 
           case Key.Y:
-            ApplicationCommands.Redo.Execute(null, (IInputElement)Application.Current.MainWindow);
+            ApplicationCommands.Redo.Execute(null, Application.Current.MainWindow);
             e.Handled = true;
             break;
         }

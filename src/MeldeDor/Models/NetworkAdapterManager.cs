@@ -97,7 +97,6 @@ namespace MeldeDor.Models
         void collectNetworkInterfaceInformation()
         {
             List<NetworkAdapter> netAdapters = new List<NetworkAdapter>();
-            IPGlobalProperties ipProperties = IPGlobalProperties.GetIPGlobalProperties();
             NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
 
             if (interfaces == null || interfaces.Length < 1)

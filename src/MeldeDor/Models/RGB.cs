@@ -100,7 +100,7 @@ namespace MeldeDor.Models
 			float maxValue = Math.Max( Math.Max(normalizedRed, normalizedGreen), normalizedBlue);
 			float deltaMaxMin = maxValue - minValue;
 			
-			luminance = ((float) maxValue + minValue) / 2.0f;
+			luminance = (maxValue + minValue) / 2.0f;
 			hue = 0;
 			saturation = 0;
 			if ( deltaMaxMin != 0.0f)

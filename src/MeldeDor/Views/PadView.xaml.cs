@@ -51,8 +51,8 @@ namespace MeldeDor.Views
 
             m_pad = pad;
 
-            int columns = 8;
-            int rows = 5;
+            int columns = Pad.NB_COLS;
+            int rows = Pad.NB_ROWS;
 
             uniformGrid.Columns = columns;
             uniformGrid.Rows = rows;
@@ -370,11 +370,10 @@ namespace MeldeDor.Views
             }
             set
             {
-                bool isVisible = value;
-                padLockedBox.Visibility = isVisible ? Visibility.Visible : Visibility.Collapsed;
-                uniformGrid.IsEnabled = !isVisible;
+                padLockedBox.Visibility = value ? Visibility.Visible : Visibility.Collapsed;
+                uniformGrid.IsEnabled = !value;
 
-                if( isVisible )
+                if( value )
                 {
                     // Clears the previous entry so the box starts empty each time the pad locks.
                     unlockPasswordBox.Password = "";

@@ -114,7 +114,7 @@ namespace MeldeDor.Views.Config
                         groupBox.Value = m_button.Group;
                         toggleBox.IsChecked = m_button.IsToggle;
                         timerActiveBox.IsChecked = (m_button.TimeoutSeconds > 0);
-                        timerBox.Value = (decimal)m_button.TimeoutSeconds;
+                        timerBox.Value = m_button.TimeoutSeconds;
                         timerBox.Visibility = m_button.TimeoutSeconds > 0 ? Visibility.Visible : Visibility.Collapsed;
                         m_button.IsSelectedDesignMode = true;
                     }
@@ -182,7 +182,7 @@ namespace MeldeDor.Views.Config
             if (timerActiveBox.IsChecked.Value)
             {
                 m_button.TimeoutSeconds = 3;
-                timerBox.Value = (decimal)m_button.TimeoutSeconds;
+                timerBox.Value = m_button.TimeoutSeconds;
                 timerBox.Visibility = Visibility.Visible;
             }
             else
